@@ -15,7 +15,8 @@ using System.Windows.Forms;
 /// </summary>
 class Updater
 {
-    public const string SERVER = "http://patch.example:30080";
+    // LIBRA_SERVER, cand e setata, inlocuieste adresa serverului de patch
+    public static readonly string SERVER = Environment.GetEnvironmentVariable("LIBRA_SERVER") ?? "http://patch.example:30080";
     public const string GAME_EXE = "libra.exe";
     const string CACHE_FILE = "LibraPatcher_cache.txt";
     const int RETRIES = 3;
