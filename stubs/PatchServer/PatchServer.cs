@@ -20,7 +20,7 @@ public static class PatchServer {
         Thread.Sleep(Timeout.Infinite);
     }
 
-    public static HttpListener Start(string folder, int port, string launcher) {
+    public static void Start(string folder, int port, string launcher) {
         string root = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar);
         HttpListener listener = new HttpListener();
         listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
@@ -32,7 +32,6 @@ public static class PatchServer {
                 try { Serve(c, root, launcher); } catch { } finally { c.Response.Close(); }
             }
         }) { IsBackground = true }.Start();
-        return listener;
     }
 
     static void Serve(HttpListenerContext c, string root, string launcher) {
