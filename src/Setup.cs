@@ -259,7 +259,7 @@ static class Setup {
         if (SamePath(ReadValue(REG_UNINSTALL, "InstallLocation"), dir))
             Registry.CurrentUser.DeleteSubKeyTree(REG_UNINSTALL, false);
         if (SamePath(ReadValue(REG_APP, "Path"), dir))
-            Registry.CurrentUser.DeleteSubKeyTree(@"Software\RenmeTec", false);
+            Registry.CurrentUser.DeleteSubKeyTree(REG_APP, false);
     }
 
     static string ReadValue(string key, string name) {

@@ -280,7 +280,7 @@ class Updater
         }
 
         // un patch jumatate descarcat nu intra niciodata - calculam suma sa fim siguri
-        if (Md5Of(part) != e.Md5)
+        if (!string.Equals(Md5Of(part), e.Md5, StringComparison.OrdinalIgnoreCase))
         {
             File.Delete(part);
             throw new IOException("fisierul " + e.Rel + " s-a descarcat gresit. Incearca din nou.");

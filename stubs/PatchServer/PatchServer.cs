@@ -76,6 +76,6 @@ public static class PatchServer {
     static string Md5(string path) {
         using (MD5 md5 = MD5.Create())
         using (FileStream f = File.OpenRead(path))
-            return BitConverter.ToString(md5.ComputeHash(f)).Replace("-", "").ToLowerInvariant();
+            return BitConverter.ToString(md5.ComputeHash(f)).Replace("-", "");
     }
 }

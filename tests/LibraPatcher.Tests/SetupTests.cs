@@ -82,11 +82,13 @@ public class SetupTests {
         File.WriteAllText(lnk, "");
         File.AppendAllText(Path.Combine(dir, Setup.MARKER), "Shortcut=" + lnk + "\r\n");
         Directory.CreateDirectory(Path.Combine(dir, "capturi"));
+        Registry.CurrentUser.CreateSubKey(@"Software\RenmeTec\AltJoc").Close();
 
         Answer(DialogResult.Yes, DialogResult.OK);
         Setup.Uninstall(dir);
         Assert.False(File.Exists(lnk));
         Assert.Null(Setup.FindInstalledFolder());
+        Assert.NotNull(Registry.CurrentUser.OpenSubKey(@"Software\RenmeTec\AltJoc")); // the vendor's other keys stay
         Assert.Null(Registry.CurrentUser.OpenSubKey(REG_UNINSTALL));
         Assert.Empty(Directory.GetFileSystemEntries(dir));
         for (int i = 0; i < 50 && Directory.Exists(dir); i++) Thread.Sleep(100); // cmd.exe's rmdir
