@@ -99,11 +99,11 @@ static class Setup {
             return "Program Files si Windows cer drepturi de administrator. Alege alt folder.";
         // A folder counts as occupied only when it exists, has entries, carries no marker and has
         // no libra.exe in it. A previous install can therefore be reinstalled over.
-        bool notEmpty = Directory.Exists(target)
+        if (Directory.Exists(target)
             && Directory.GetFileSystemEntries(target).Length > 0
             && !IsInstallFolder(target)
-            && File.Exists(Path.Combine(target, "libra.exe")) == false;
-        if (notEmpty) return "Folderul " + target + " are deja alte fisiere. Alege alt folder.";
+            && !File.Exists(Path.Combine(target, Updater.GAME_EXE)))
+            return "Folderul " + target + " are deja alte fisiere. Alege alt folder.";
         // Any failure reading the drive, such as a missing drive, is swallowed and the space check
         // is skipped.
         try {
