@@ -80,8 +80,8 @@ static class Setup {
         string target = chosen.Trim();
         if (target.EndsWith(":")) target += "\\";
         target = Path.GetFullPath(target);
-        // Example: "D:" becomes "D:\", whose file name is empty, so the result is "D:\Libra". "
-        // C:\Games\libra\ " already ends in libra (case ignored), so the result is
+        // Example: "D:" becomes "D:\", whose file name is empty, so the result is "D:\Libra".
+        // " C:\Games\libra\ " already ends in libra (case ignored), so the result is
         // "C:\Games\libra".
         if (!string.Equals(Path.GetFileName(target.TrimEnd('\\')), "Libra", StringComparison.OrdinalIgnoreCase))
             target = Path.Combine(target, "Libra");
