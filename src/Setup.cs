@@ -208,8 +208,7 @@ static class Setup {
         string[] lines = File.ReadAllLines(Path.Combine(dir, MARKER));
         // The marker is read before anything is deleted, since it is removed with the other files
         // below.
-        for (int i = 0; i < lines.Length; i++) {
-            string line = lines[i];
+        foreach (string line in lines) {
             // "Shortcut=" is nine characters, so Substring(9) is the recorded link path. Other
             // lines give an empty string, which fails the .lnk test.
             string lnk = line.StartsWith("Shortcut=") ? line.Substring(9).Trim() : "";
@@ -223,15 +222,11 @@ static class Setup {
 
         // The running executable stays locked until exit, so it is excluded from the loop below.
         string self = Path.GetFullPath(Application.ExecutablePath);
-        string[] subDirs = Directory.GetDirectories(dir);
-        for (int i = 0; i < subDirs.Length; i++) {
-            string sub = subDirs[i];
+        foreach (string sub in Directory.GetDirectories(dir)) {
             // Subfolders that cannot be deleted are skipped; the final rmdir retries them.
             try { Directory.Delete(sub, true); } catch { }
         }
-        string[] files = Directory.GetFiles(dir);
-        for (int i = 0; i < files.Length; i++) {
-            string f = files[i];
+        foreach (string f in Directory.GetFiles(dir)) {
             if (string.Equals(f, self, StringComparison.OrdinalIgnoreCase)) continue; // locked now
             // Attributes are reset first because File.Delete fails on read-only files.
             try { File.SetAttributes(f, FileAttributes.Normal); File.Delete(f); } catch { }
